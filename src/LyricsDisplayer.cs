@@ -100,7 +100,7 @@ namespace quateDex.Visual
             int start = CurrentTimeLineIndex > 1 ? CurrentTimeLineIndex : 1;
             for (int i = start; i <= lstLyricsTimeline.Count - 1; i++)
             {
-                if (CurrentTimeLine > lstLyricsTimeline[i-1] && CurrentTimeLine < lstLyricsTimeline[i])
+                if (CurrentTimeLine >= lstLyricsTimeline[i-1] && CurrentTimeLine < lstLyricsTimeline[i])
                 {
                     activeLineIndex = i;
                     // CurrentTimeLineIndex is the entry whose time has passed; activeLineIndex is
