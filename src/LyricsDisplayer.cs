@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 
@@ -113,28 +114,46 @@ namespace quateDex.Visual
             if (CurrentTimeLineIndex < 0) return;
 
 
-            if (LyricsDisplayMode == LyricsDisplayModeEnum.Vertical)
+            // All lines are composed off-screen and drawn to the control in a single call.
+            Bitmap bmp = new Bitmap(DisplayControl.Width, DisplayControl.Height);
+            Graphics gBmp = Graphics.FromImage(bmp);
+
+            if (BackgroundColor != null)
             {
+                gBmp.Clear((Color)BackgroundColor);
+            }
+
+            long tlCurrentLine = lstLyricsTimeline[CurrentTimeLineIndex + 1];
+            long tlLastLine = 0;
+
+            // At index 0 the span starts from zero rather than from the -1 sentinel.
+            if (CurrentTimeLineIndex != 0)
+            {
+                tlLastLine = lstLyricsTimeline[CurrentTimeLineIndex];
+            }
+
+            // Share of the current line's span that has passed, from 0 to 1.
+            float spanFraction = (CurrentTimeLine - tlLastLine) * 1.00f / (tlCurrentLine - tlLastLine);
+
+            if (LyricsDisplayMode == LyricsDisplayModeEnum.Horizontal)
+            {
+                DrawHorizontalLyrics(gBmp, spanFraction);
+            }
+            else
+            {
+                // Vertical, and Karaoke, which is laid out the same way.
                 SizeF lineSize = g.MeasureString("歌词行", DisplayControl.Font);
                 // The two extra lines cover rows that are only partly visible at the top and
                 // bottom. For example, a height of 200 with 20-pixel lines gives 12 lines, 6 on
                 // each side.
                 int lintCount4Show = (int)(DisplayControl.Height / lineSize.Height) + 2;
                 int offsetLineIndex = lintCount4Show / 2;
-                long tlCurrentLine = lstLyricsTimeline[CurrentTimeLineIndex + 1];
-                long tlLastLine = 0;
-
-                // At index 0 the span starts from zero rather than from the -1 sentinel.
-                if (CurrentTimeLineIndex != 0)
-                {
-                    tlLastLine = lstLyricsTimeline[CurrentTimeLineIndex];
-                }
 
                 // Fraction of the current line's span still to go, in line heights. For example, a
                 // previous entry at 10 s, the next at 14 s and a position of 11 s give 1 - 0.25 =
                 // 0.75 of a line. This shrinks to 0 as the next entry nears, which makes the text
                 // rise smoothly.
-                float offsetLineHeight = lineSize.Height * (1 - (CurrentTimeLine - tlLastLine) * 1.00f / (tlCurrentLine - tlLastLine));
+                float offsetLineHeight = lineSize.Height * (1 - spanFraction);
                 List<int> lstLineIndex = new List<int>();
                 for (int i=activeLineIndex - offsetLineIndex ;i<=activeLineIndex + offsetLineIndex;i++)
                 {
@@ -144,8 +163,10 @@ namespace quateDex.Visual
                     lstLineIndex.Add(i - 1);
                 }
 
-                DrawVerticalLyrics(g, lstLineIndex, offsetLineHeight);
+                DrawVerticalLyrics(gBmp, lstLineIndex, offsetLineHeight, spanFraction);
             }
+
+            g.DrawImage(bmp, 0, 0);
         }
 
         public void LoadLyrics(string lrcStrs)
@@ -231,26 +252,15 @@ namespace quateDex.Visual
             lstLyricsTimeline.Add(lastTimespan.Ticks);
         }
 
-        private void DrawVerticalLyrics(Graphics g, List<int> lstLineIndex, float offset)
+        private void DrawVerticalLyrics(Graphics g, List<int> lstLineIndex, float offset, float spanFraction)
         {
-            // All lines are composed off-screen and drawn to the control in a single call.
-            Bitmap bmp = new Bitmap(DisplayControl.Width, DisplayControl.Height);
-            Graphics gBmp = Graphics.FromImage(bmp);
-
-            if (BackgroundColor != null)
-            {
-                gBmp.Clear((Color)BackgroundColor);
-            }
-
             foreach (int lineIndex in lstLineIndex)
             {
-                DrawVerticalLyrics(gBmp, lineIndex, (int)offset);
+                DrawVerticalLyrics(g, lineIndex, (int)offset, spanFraction);
             }
-
-            g.DrawImage(bmp, 0, 0);
         }
 
-        private void DrawVerticalLyrics(Graphics g, int lineIndex, float offset)
+        private void DrawVerticalLyrics(Graphics g, int lineIndex, float offset, float spanFraction)
         {
             if (lineIndex >= 0 && lineIndex <= lstLyricsTimeline.Count - 1)
             {
@@ -266,6 +276,14 @@ namespace quateDex.Visual
                 if (lineIndex == CurrentTimeLineIndex)
                 {
                     brush = new SolidBrush(ActivatedLyricsColor);
+                    if (LyricsDisplayMode == LyricsDisplayModeEnum.Karaoke)
+                    {
+                        // The passed share of the line, from the left, is lit; the rest is drawn dim.
+                        RectangleF litPart = new RectangleF(leftPad, topPad, lintSize.Width * spanFraction, lintSize.Height);
+                        g.SetClip(litPart, CombineMode.Exclude);
+                        g.DrawString(strLine, DisplayControl.Font, new SolidBrush(DeactivatedLyricsColor), leftPad, topPad);
+                        g.SetClip(litPart);
+                    }
                 }
                 else
                 {
@@ -273,7 +291,40 @@ namespace quateDex.Visual
                 }
 
                 g.DrawString(strLine, DisplayControl.Font, brush, leftPad, topPad);
+                g.ResetClip();
             }
+        }
+
+        private void DrawHorizontalLyrics(Graphics g, float spanFraction)
+        {
+            // Neighbouring lines stand two characters apart so that they don't touch.
+            float gap = g.MeasureString("歌词", DisplayControl.Font).Width;
+            float currentWidth = LyricsLineWidth(g, CurrentTimeLineIndex);
+            // The current line starts where it stood while the line before it was current, and its
+            // centre reaches the control's centre as the next entry nears.
+            float left = (DisplayControl.Width - currentWidth) / 2 + ((LyricsLineWidth(g, CurrentTimeLineIndex - 1) + currentWidth) / 2 + gap) * (1 - spanFraction);
+            int lineIndex = CurrentTimeLineIndex;
+
+            // Step back to the first line that may reach into the control.
+            while (lineIndex > 0 && left > 0)
+            {
+                lineIndex--;
+                left -= LyricsLineWidth(g, lineIndex) + gap;
+            }
+
+            for (; lineIndex < lstLyricsTimeline.Count && left < DisplayControl.Width; lineIndex++)
+            {
+                string strLine = dictLyricsLines[lstLyricsTimeline[lineIndex]];
+                SizeF lineSize = g.MeasureString(strLine, DisplayControl.Font);
+                Brush brush = new SolidBrush(lineIndex == CurrentTimeLineIndex ? ActivatedLyricsColor : DeactivatedLyricsColor);
+                g.DrawString(strLine, DisplayControl.Font, brush, left, (DisplayControl.Height - lineSize.Height) / 2);
+                left += lineSize.Width + gap;
+            }
+        }
+
+        private float LyricsLineWidth(Graphics g, int lineIndex)
+        {
+            return lineIndex < 0 ? 0 : g.MeasureString(dictLyricsLines[lstLyricsTimeline[lineIndex]], DisplayControl.Font).Width;
         }
     }
 }

@@ -120,4 +120,36 @@ public class LyricsDisplayerTests
         unattached.DisplayControl = first;
         Assert.Equal("", LitLine(first));
     }
+
+    [Fact]
+    public void HorizontalLightsTheLineBetweenDimOnesAndSlidesLeft()
+    {
+        Control control = NewControl();
+        LyricsDisplayer displayer = Play(control, ThreeLines, 2.2);
+        displayer.LyricsDisplayMode = LyricsDisplayer.LyricsDisplayModeEnum.Horizontal;
+        Bitmap bmp = Render(control);
+        Rectangle lit = Find(bmp, Lit), dim = Find(bmp, Dim, lit.Top, lit.Bottom);
+        Assert.Equal("b", LitLine(control));
+        Assert.True(dim.Left < lit.Left && dim.Right > lit.Right);
+        Assert.Equal(dim, Find(bmp, Dim));
+
+        displayer.SetTimeline(TimeSpan.FromSeconds(2.8));
+        Assert.True(Find(Render(control), Lit).Left < lit.Left - 10);
+    }
+
+    [Fact]
+    public void KaraokeLightsThePassedShareOfTheLineFromTheLeft()
+    {
+        Control control = NewControl();
+        LyricsDisplayer displayer = Play(control, "[00:01.00]cccccccccc\n[00:05.00]a", 2);
+        displayer.LyricsDisplayMode = LyricsDisplayer.LyricsDisplayModeEnum.Karaoke;
+        foreach (double share in new[] { 0.25, 0.75 })
+        {
+            displayer.SetTimeline(TimeSpan.FromSeconds(1 + 4 * share));
+            Bitmap bmp = Render(control);
+            Rectangle lit = Find(bmp, Lit), dim = Find(bmp, Dim, lit.Top, lit.Bottom);
+            Assert.InRange(lit.Width / (double)(dim.Right - lit.Left), share - 0.1, share + 0.1);
+            Assert.True(dim.Left >= lit.Right - 3);
+        }
+    }
 }
