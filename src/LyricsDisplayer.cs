@@ -111,7 +111,7 @@ namespace quateDex.Visual
                 }
             }
 
-            if (CurrentTimeLineIndex < 0) return;
+            if (activeLineIndex < 0) return;
 
 
             // All lines are composed off-screen and drawn to the control in a single call.
@@ -167,6 +167,8 @@ namespace quateDex.Visual
             }
 
             g.DrawImage(bmp, 0, 0);
+            gBmp.Dispose();
+            bmp.Dispose();
         }
 
         public void LoadLyrics(string lrcStrs)
@@ -183,9 +185,9 @@ namespace quateDex.Visual
                     int indexEndOfTimeEntry = lrc.IndexOf("]");
                     if (indexEndOfTimeEntry < 0) break;
                     string strTimeEntry = lrc.Substring(1, indexEndOfTimeEntry - 1);
-                    // An eight-character entry is a minutes:seconds.fraction form. Prefixing zero
-                    // hours lets TimeSpan parse it as hours:minutes:seconds.
-                    if (strTimeEntry.Length == 8)
+                    // An entry with one colon is a minutes:seconds form, with or without a fraction.
+                    // Prefixing zero hours lets TimeSpan parse it as hours:minutes:seconds.
+                    if (strTimeEntry.Split(':').Length == 2)
                     {
                         strTimeEntry = "00:" + strTimeEntry;
                     }
@@ -281,7 +283,9 @@ namespace quateDex.Visual
                         // The passed share of the line, from the left, is lit; the rest is drawn dim.
                         RectangleF litPart = new RectangleF(leftPad, topPad, lintSize.Width * spanFraction, lintSize.Height);
                         g.SetClip(litPart, CombineMode.Exclude);
-                        g.DrawString(strLine, DisplayControl.Font, new SolidBrush(DeactivatedLyricsColor), leftPad, topPad);
+                        Brush dimBrush = new SolidBrush(DeactivatedLyricsColor);
+                        g.DrawString(strLine, DisplayControl.Font, dimBrush, leftPad, topPad);
+                        dimBrush.Dispose();
                         g.SetClip(litPart);
                     }
                 }
@@ -291,6 +295,7 @@ namespace quateDex.Visual
                 }
 
                 g.DrawString(strLine, DisplayControl.Font, brush, leftPad, topPad);
+                brush.Dispose();
                 g.ResetClip();
             }
         }
@@ -318,6 +323,7 @@ namespace quateDex.Visual
                 SizeF lineSize = g.MeasureString(strLine, DisplayControl.Font);
                 Brush brush = new SolidBrush(lineIndex == CurrentTimeLineIndex ? ActivatedLyricsColor : DeactivatedLyricsColor);
                 g.DrawString(strLine, DisplayControl.Font, brush, left, (DisplayControl.Height - lineSize.Height) / 2);
+                brush.Dispose();
                 left += lineSize.Width + gap;
             }
         }
