@@ -146,8 +146,8 @@ namespace quateDex.Visual
                 // The two extra lines cover rows that are only partly visible at the top and
                 // bottom. For example, a height of 200 with 20-pixel lines gives 12 lines, 6 on
                 // each side.
-                int lintCount4Show = (int)(DisplayControl.Height / lineSize.Height) + 2;
-                int offsetLineIndex = lintCount4Show / 2;
+                int lineCountToShow = (int)(DisplayControl.Height / lineSize.Height) + 2;
+                int offsetLineIndex = lineCountToShow / 2;
 
                 // Fraction of the current line's span still to go, in line heights. For example, a
                 // previous entry at 10 s, the next at 14 s and a position of 11 s give 1 - 0.25 =
@@ -267,10 +267,10 @@ namespace quateDex.Visual
             if (lineIndex >= 0 && lineIndex <= lstLyricsTimeline.Count - 1)
             {
                 string strLine = dictLyricsLines[lstLyricsTimeline[lineIndex]];
-                SizeF lintSize = g.MeasureString(strLine, DisplayControl.Font);
-                float leftPad = (DisplayControl.Width - lintSize.Width) / 2;
+                SizeF lineSize = g.MeasureString(strLine, DisplayControl.Font);
+                float leftPad = (DisplayControl.Width - lineSize.Width) / 2;
                 // Each line is placed relative to the current line, which is centred vertically.
-                float topPad = (DisplayControl.Height - lintSize.Height) / 2 + (lineIndex - CurrentTimeLineIndex) * lintSize.Height;
+                float topPad = (DisplayControl.Height - lineSize.Height) / 2 + (lineIndex - CurrentTimeLineIndex) * lineSize.Height;
                 topPad += offset;
 
                 Brush brush;
@@ -281,7 +281,7 @@ namespace quateDex.Visual
                     if (LyricsDisplayMode == LyricsDisplayModeEnum.Karaoke)
                     {
                         // The passed share of the line, from the left, is lit; the rest is drawn dim.
-                        RectangleF litPart = new RectangleF(leftPad, topPad, lintSize.Width * spanFraction, lintSize.Height);
+                        RectangleF litPart = new RectangleF(leftPad, topPad, lineSize.Width * spanFraction, lineSize.Height);
                         g.SetClip(litPart, CombineMode.Exclude);
                         Brush dimBrush = new SolidBrush(DeactivatedLyricsColor);
                         g.DrawString(strLine, DisplayControl.Font, dimBrush, leftPad, topPad);
