@@ -194,8 +194,7 @@ namespace quateDex.Visual
                     TimeSpan tp;
                     if (TimeSpan.TryParse(strTimeEntry, out tp))
                     {
-                        long tl = tp.Ticks;
-                        lstLyricsTimeEntry.Add(tl);
+                        lstLyricsTimeEntry.Add(tp.Ticks);
                     }
                     lrc = lrc.Substring(indexEndOfTimeEntry + 1).Trim();
                 }
